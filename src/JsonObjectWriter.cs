@@ -334,11 +334,11 @@ namespace System.Web.Script.Serialization
                 // A declaring type missing from the chain reads as depth 0.
                 depthOf.TryGetValue(a.Value.DeclaringType, out depthA);
                 depthOf.TryGetValue(b.Value.DeclaringType, out depthB);
-                // Smaller depth sorts first, so members declared on the type itself come before
-                // those of its base types.
+                // Greater depth sorts first, so members declared on base types come before
+                // those of the type itself.
                 if (depthA != depthB)
                 {
-                    return depthA.CompareTo(depthB);
+                    return depthB.CompareTo(depthA);
                 }
 
                 // Within one declaring type, metadata tokens follow the order members were

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.Web.Script.Serialization;
+
+namespace Example
+{
+    internal class Order
+    {
+        public int Id;
+        public string Customer { get; set; }
+        public List<string> Items { get; set; }
+    }
+
+    internal static class Program
+    {
+        private static void Main()
+        {
+            var serializer = new JavaScriptSerializer();
+            var order = new Order { Id = 7, Customer = "Ada", Items = new List<string> { "tea", "cake" } };
+            string json = serializer.Serialize(order);
+            Console.WriteLine(json);
+        }
+    }
+}
