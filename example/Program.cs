@@ -19,6 +19,9 @@ namespace Example
             var order = new Order { Id = 7, Customer = "Ada", Items = new List<string> { "tea", "cake" } };
             string json = serializer.Serialize(order);
             Console.WriteLine(json);
+
+            var untyped = (Dictionary<string, object>)serializer.DeserializeObject(json);
+            Console.WriteLine("Customer read back: " + untyped["Customer"]);
         }
     }
 }

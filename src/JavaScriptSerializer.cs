@@ -4,7 +4,8 @@ using System.Text;
 namespace System.Web.Script.Serialization
 {
     /// <summary>
-    /// The library's start: writes object graphs as JSON text within the limits a caller sets.
+    /// The library's start: writes object graphs as JSON text and reads them back, within the
+    /// limits a caller sets.
     /// </summary>
     public class JavaScriptSerializer
     {
@@ -15,7 +16,7 @@ namespace System.Web.Script.Serialization
         private int _recursionLimit = 100;
 
         /// <summary>
-        /// The longest JSON text, in chars, that Serialize writes.
+        /// The longest JSON text, in chars, that Serialize writes or DeserializeObject reads.
         /// </summary>
         public int MaxJsonLength
         {
@@ -71,6 +72,22 @@ namespace System.Web.Script.Serialization
             {
                 throw new InvalidOperationException(JsonMessages.MaxJsonLengthExceeded);
             }
+        }
+
+        /// <summary>
+        /// Reads JSON text into dictionaries, object arrays and primitives.
+        /// </summary>
+        public object/*?*/ DeserializeObject(string input)
+        {
+            if (input == null)
+            {
+                throw JsonMessages.ArgumentNull("input");
+            }
+            if (input.Length > MaxJsonLength)
+            {
+                throw new ArgumentException(JsonMessages.WithParamName(JsonMessages.MaxJsonLengthExceeded, "input"));
+            }
+            return new JsonObjectReader(input, RecursionLimit).ReadRoot();
         }
     }
 }
