@@ -22,6 +22,9 @@ namespace Example
 
             var untyped = (Dictionary<string, object>)serializer.DeserializeObject(json);
             Console.WriteLine("Customer read back: " + untyped["Customer"]);
+
+            Order back = serializer.Deserialize<Order>(json);
+            Console.WriteLine("Order " + back.Id + " read back with " + string.Join(" and ", back.Items));
         }
     }
 }

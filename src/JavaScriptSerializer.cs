@@ -16,7 +16,7 @@ namespace System.Web.Script.Serialization
         private int _recursionLimit = 100;
 
         /// <summary>
-        /// The longest JSON text, in chars, that Serialize writes or DeserializeObject reads.
+        /// The longest JSON text, in chars, that Serialize writes or Deserialize reads.
         /// </summary>
         public int MaxJsonLength
         {
@@ -79,6 +79,19 @@ namespace System.Web.Script.Serialization
         /// </summary>
         public object/*?*/ DeserializeObject(string input)
         {
+            return Deserialize(input, typeof(object));
+        }
+
+        /// <summary>
+        /// Reads JSON text into the caller's type T, setting public fields and properties by name.
+        /// </summary>
+        public T Deserialize<T>(string input)
+        {
+            return (T)Deserialize(input, typeof(T));
+        }
+
+        private object/*?*/ Deserialize(string input, Type targetType)
+        {
             if (input == null)
             {
                 throw JsonMessages.ArgumentNull("input");
@@ -87,7 +100,7 @@ namespace System.Web.Script.Serialization
             {
                 throw new ArgumentException(JsonMessages.WithParamName(JsonMessages.MaxJsonLengthExceeded, "input"));
             }
-            return new JsonObjectReader(input, RecursionLimit).ReadRoot();
+            return JsonObjectConverter.ConvertObjectToType(new JsonObjectReader(input, RecursionLimit).ReadRoot(), targetType);
         }
     }
 }
