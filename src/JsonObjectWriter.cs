@@ -28,7 +28,7 @@ namespace System.Web.Script.Serialization
             // and a grandchild throws.
             if (++depth > _recursionLimit)
             {
-                throw new ArgumentException("RecursionLimit exceeded.");
+                throw new ArgumentException(JsonMessages.DepthLimitExceeded);
             }
 
             SerializeValueInternal(o, sb, depth, objectsInUse);
@@ -129,7 +129,7 @@ namespace System.Web.Script.Serialization
                 Type underlyingType = Enum.GetUnderlyingType(type);
                 if (underlyingType == typeof(Int64) || underlyingType == typeof(UInt64))
                 {
-                    throw new InvalidOperationException("Enums based on System.Int64 or System.UInt64 are not JSON-serializable because JavaScript does not support the necessary precision.");
+                    throw new InvalidOperationException(JsonMessages.InvalidEnumType);
                 }
 
                 // The "D" format writes the numeric value even for combined flags, such as 3
@@ -151,7 +151,7 @@ namespace System.Web.Script.Serialization
                 throw new InvalidOperationException(
                     string.Format(
                         CultureInfo.CurrentCulture,
-                        "A circular reference was detected while serializing an object of type '{0}'.",
+                        JsonMessages.CircularReference,
                         JsonMessages.FrameworkFullName(type)));
             }
 
@@ -207,7 +207,7 @@ namespace System.Web.Script.Serialization
                     throw new ArgumentException(
                         string.Format(
                             CultureInfo.InvariantCulture,
-                            "Type '{0}' is not supported for serialization/deserialization of a dictionary, keys must be strings or objects.",
+                            JsonMessages.DictionaryTypeNotSupported,
                             JsonMessages.FrameworkFullName(o.GetType())));
                 }
 
